@@ -195,15 +195,15 @@ namespace AIUsageMeter {
         }
 
         static void Uninstall() {
+            // Removing the plugin entry before deleting the plugin folder means settings.json
+            // never lists a missing folder. A JSON parse error here aborts before any file is
+            // deleted.
+            UpdatePluginDirs(false);
             foreach (string menu in new[] { ProgramsFolder, StartupFolder })
                 foreach (string name in new[] { Program.AppName, OldName })
                     DeleteIfExists(Path.Combine(menu, name + ".lnk"));
             // false means no exception if the key is already gone.
             Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
-            // Removing the plugin entry before deleting the plugin folder means settings.json
-            // never lists a missing folder. A JSON parse error here aborts before any file is
-            // deleted.
-            UpdatePluginDirs(false);
             string userDir = Path.GetDirectoryName(ClaudeSettings);
             DeleteIfExists(Path.Combine(userDir, "usage-meter.json"));
             DeleteIfExists(Path.Combine(userDir, "usage-meter-settings.json"));

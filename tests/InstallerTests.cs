@@ -110,6 +110,12 @@ namespace AIUsageMeter.Tests {
             var ex = Assert.ThrowsAny<Exception>(() => Call("Install", download));
             Assert.Contains("could not be read as JSON", ex.Message);
             Assert.Equal(broken, File.ReadAllBytes(Installer.ClaudeSettings));
+
+            // Uninstall stops at the same error before it removes anything.
+            ex = Assert.ThrowsAny<Exception>(() => Call("Uninstall"));
+            Assert.Contains("could not be read as JSON", ex.Message);
+            Assert.NotNull(Registry.CurrentUser.OpenSubKey(UninstallKey));
+            Assert.True(Directory.Exists(Installer.PluginDir));
         }
     }
 }
