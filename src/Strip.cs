@@ -1405,9 +1405,12 @@ namespace AIUsageMeter
             CheckBox chkUpdates = null;
             if (updSource.Length > 0)
             {
+                // A malformed address is shown as it is, instead of throwing out of the dialog;
+                // the check itself then reports it as an error.
+                Uri updUri;
                 chkUpdates = new CheckBox
                 {
-                    Content = "Check for updates once a day (" + new System.Uri(updSource).Host + ")",
+                    Content = "Check for updates once a day (" + (Uri.TryCreate(updSource, UriKind.Absolute, out updUri) ? updUri.Host : updSource) + ")",
                     IsChecked = cur.CheckUpdates,
                     Margin = new Thickness(0, 6, 0, 6)
                 };
