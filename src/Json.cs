@@ -13,18 +13,18 @@ namespace AIUsageMeter {
     static class Json {
         public static string Write(object o) {
             var sb = new StringBuilder();
-            W(sb,o,0);
+            WriteValue(sb,o,0);
             return sb.Append("\n").ToString();
         }
 
         /// <summary>
-        /// ind is the nesting depth; children are indented (ind+1)*2 spaces and the closing bracket
-        /// ind*2.
+        /// depth is the nesting depth; children are indented (depth+1)*2 spaces and the closing
+        /// bracket depth*2.
         /// </summary>
-        static void W(StringBuilder sb,object o,int ind) {
-            string pad=new string(' ',(ind+1)*2), close=new string(' ',ind*2);
+        static void WriteValue(StringBuilder sb,object o,int depth) {
+            string pad=new string(' ',(depth+1)*2), close=new string(' ',depth*2);
             if(o==null) { sb.Append("null"); return; }
-            if(o is string) { Str(sb,(string)o); return; }
+            if(o is string) { WriteString(sb,(string)o); return; }
             if(o is bool) { sb.Append((bool)o?"true":"false"); return; }
             // Dictionaries must be tested before IEnumerable, because a dictionary is also
             // enumerable and would otherwise be written as an array.
@@ -34,7 +34,7 @@ namespace AIUsageMeter {
                 sb.Append("{\n");
                 int n=0;
                 foreach(var kv in d) {
-                    sb.Append(pad); Str(sb,kv.Key); sb.Append(": "); W(sb,kv.Value,ind+1);
+                    sb.Append(pad); WriteString(sb,kv.Key); sb.Append(": "); WriteValue(sb,kv.Value,depth+1);
                     if(++n<d.Count) sb.Append(",");
                     sb.Append("\n");
                 }
@@ -46,7 +46,7 @@ namespace AIUsageMeter {
                 if(list.Count==0) { sb.Append("[]"); return; }
                 sb.Append("[\n");
                 for(int i=0;i<list.Count;i++) {
-                    sb.Append(pad); W(sb,list[i],ind+1);
+                    sb.Append(pad); WriteValue(sb,list[i],depth+1);
                     if(i<list.Count-1) sb.Append(",");
                     sb.Append("\n");
                 }
@@ -57,10 +57,10 @@ namespace AIUsageMeter {
             if(o is double) { sb.Append(((double)o).ToString("R",CultureInfo.InvariantCulture)); return; }
             if(o is IFormattable) { sb.Append(((IFormattable)o).ToString(null,CultureInfo.InvariantCulture)); return; }
             // Any other type is written as its ToString() in quotes.
-            Str(sb,o.ToString());
+            WriteString(sb,o.ToString());
         }
 
-        static void Str(StringBuilder sb,string s) {
+        static void WriteString(StringBuilder sb,string s) {
             sb.Append('"');
             foreach(char c in s) {
                 switch(c) {
