@@ -527,11 +527,11 @@ namespace AIUsageMeter
             // At the red level the session view stays, unless "Show usage" was chosen from the menu.
             bool alarm = shown.ToCompact.Value >= settings.SessLevel2;
             bool usageTime = now < showUsageUntil;          // "Show usage" from the menu, 10 minutes
-            bool showUsage;
-            if (alarm && !usageTime) showUsage = true;      // the red level holds the session view
-            else if (settings.SwitchSeconds <= 0) showUsage = false;
-            else showUsage = ((now.ToUnixTimeSeconds() / settings.SwitchSeconds) % 2) == 1;
-            if (!showUsage) return;
+            bool showSession;
+            if (alarm && !usageTime) showSession = true;    // the red level holds the session view
+            else if (settings.SwitchSeconds <= 0) showSession = false;
+            else showSession = ((now.ToUnixTimeSeconds() / settings.SwitchSeconds) % 2) == 1;
+            if (!showSession) return;
 
             // The session is pinned only while it is at red and no "Show usage" pause is running.
             // Only then do the "Start a new session" label and the blinking appear.
