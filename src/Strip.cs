@@ -230,7 +230,7 @@ namespace AIUsageMeter
                 // does not offer it by default and many HTTPS hosts refuse older protocols.
                 System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
                 var wc = new System.Net.WebClient { Encoding = System.Text.Encoding.UTF8 };
-                wc.Headers[System.Net.HttpRequestHeader.UserAgent] = "AIUsageMeter/1.6";
+                wc.Headers[System.Net.HttpRequestHeader.UserAgent] = "AIUsageMeter/" + Program.Version;
                 wc.DownloadStringCompleted += (s, e) =>
                 {
                     // The client is disposed inside its own completion handler. Every path,
@@ -268,7 +268,7 @@ namespace AIUsageMeter
                 string when = DateTime.Now.ToString("ddd HH:mm");
                 // This is the running version. Any published version that is equal or lower clears
                 // a previously found update, so a withdrawn release stops being advertised.
-                if (latest <= Version.Parse("1.6"))
+                if (latest <= Version.Parse(Program.Version))
                 {
                     updateVersion = null; updatePage = null;
                     updateStatus = "Up to date (checked " + when + ")";
@@ -1415,7 +1415,7 @@ namespace AIUsageMeter
                     Margin = new Thickness(0, 6, 0, 6)
                 };
                 put(chkUpdates, 13, 0, 2);
-                var updStatus = new TextBlock { Text = "Version 1.6: " + updateStatus, Margin = new Thickness(0, 2, 0, 6),
+                var updStatus = new TextBlock { Text = "Version " + Program.Version + ": " + updateStatus, Margin = new Thickness(0, 2, 0, 6),
                     TextWrapping = TextWrapping.Wrap, MaxWidth = 380, HorizontalAlignment = HorizontalAlignment.Left };
                 put(updStatus, 14, 0, 2);
                 var updButtons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 12) };
@@ -1431,7 +1431,7 @@ namespace AIUsageMeter
                     updStatus.Text = "Checking...";
                     // The callback redraws the status text and the button states, whatever the
                     // outcome of the check.
-                    CheckForUpdate(true, () => { updStatus.Text = "Version 1.6: " + updateStatus; download.IsEnabled = updateVersion != null; checkNow.IsEnabled = true; });
+                    CheckForUpdate(true, () => { updStatus.Text = "Version " + Program.Version + ": " + updateStatus; download.IsEnabled = updateVersion != null; checkNow.IsEnabled = true; });
                 };
                 download.Click += (s, e) => OpenUpdatePage();
             }
@@ -1567,7 +1567,7 @@ namespace AIUsageMeter
         void ShowAbout()
         {
             MessageBox.Show(
-                "AI Usage Meter  -  version 1.6\n\n" +
+                "AI Usage Meter  -  version " + Program.Version + "\n\n" +
                 "Made by Dradefen Briratro\n" +
                 "Copyright (c) 2026 Dradefen Briratro. MIT License.\n\n" +
                 "Shows your Claude 5-hour and weekly usage on top of your screen, with colours and warnings as you approach your limits.\n\nThe Session view shows how full the context window of your Claude Code sessions on this PC is, measured against the point where compaction starts.\n\nFigures update when a Claude Code session starts or replies. Usage in the Chat tab counts toward the limits but doesn't update the strip.\n\nIts only network use is the optional daily update check, which reads a small version file from torlaria.be. You can switch it off in Settings.\n\nUnofficial community project. Not affiliated with, endorsed by or sponsored by Anthropic. \"Claude\" is a trademark of Anthropic.",
