@@ -1262,7 +1262,7 @@ namespace AIUsageMeter
             };
             Func<string, int, Button> color = (hex, r) =>
             {
-                var tb = new Button
+                var button = new Button
                 {
                     Width = 60,
                     Height = 22,
@@ -1272,23 +1272,23 @@ namespace AIUsageMeter
                     Tag = hex,
                     ToolTip = "Click to choose a colour"
                 };
-                tb.Click += (s, e) =>
+                button.Click += (s, e) =>
                 {
                     var dlgc = new Forms.ColorDialog
                     {
                         FullOpen = true,
-                        Color = Drawing.ColorTranslator.FromHtml((string)tb.Tag)
+                        Color = Drawing.ColorTranslator.FromHtml((string)button.Tag)
                     };
                     if (dlgc.ShowDialog() == Forms.DialogResult.OK)
                     {
                         // Only the RGB parts are kept; the colour dialog has no alpha.
                         string picked = string.Format("#{0:X2}{1:X2}{2:X2}", dlgc.Color.R, dlgc.Color.G, dlgc.Color.B);
-                        tb.Tag = picked;
-                        tb.Background = Hex(picked);
+                        button.Tag = picked;
+                        button.Background = Hex(picked);
                     }
                 };
-                put(tb, r, 1, 1);
-                return tb;
+                put(button, r, 1, 1);
+                return button;
             };
 
             label("First warning at (%)", 0);
@@ -1370,7 +1370,7 @@ namespace AIUsageMeter
                 return r;
             };
             Func<string, TextBlock> txt = t => new TextBlock { Text = t, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
-            Func<int, TextBox> sink = v => new TextBox { Text = v.ToString(), Width = 40, Margin = new Thickness(0, 0, 6, 0) };
+            Func<int, TextBox> smallNumber = v => new TextBox { Text = v.ToString(), Width = 40, Margin = new Thickness(0, 0, 6, 0) };
 
             var sessView = new CheckBox { Content = "Show the Session view", IsChecked = cur.SessionView };
             sessRow(new UIElement[] { sessView });
@@ -1379,14 +1379,14 @@ namespace AIUsageMeter
             mode.Items.Add("the fullest session");
             mode.SelectedIndex = cur.SessionMode == "fullest" ? 1 : 0;
             sessRow(new UIElement[] { txt("Show"), mode });
-            var sw = sink(cur.SwitchSeconds);
+            var sw = smallNumber(cur.SwitchSeconds);
             sessRow(new UIElement[] { txt("Switch views every"), sw, txt("seconds (0 = don't switch)") });
-            var l1 = sink(cur.SessLevel1);
-            var l2 = sink(cur.SessLevel2);
+            var l1 = smallNumber(cur.SessLevel1);
+            var l2 = smallNumber(cur.SessLevel2);
             sessRow(new UIElement[] { txt("Yellow at"), l1, txt("% and red at"), l2, txt("% of the compaction point") });
             sessRow(new UIElement[] { txt("At red the strip stays on the Session view (\"Show usage\" in the menu pauses that for 10 minutes).") });
-            var blinkRow = new CheckBox { Content = "Blink at the red level", IsChecked = cur.Blink };
-            sessRow(new UIElement[] { blinkRow });
+            var blink = new CheckBox { Content = "Blink at the red level", IsChecked = cur.Blink };
+            sessRow(new UIElement[] { blink });
             var notifComp = new CheckBox { Content = "Notify when compaction runs", IsChecked = cur.NotifyCompaction };
             sessRow(new UIElement[] { notifComp });
 
@@ -1461,7 +1461,7 @@ namespace AIUsageMeter
                 sw.Text = d.SwitchSeconds.ToString();
                 l1.Text = d.SessLevel1.ToString();
                 l2.Text = d.SessLevel2.ToString();
-                blinkRow.IsChecked = true;
+                blink.IsChecked = true;
                 notifComp.IsChecked = true;
                 hasPos = false;
                 showPos();
@@ -1520,7 +1520,7 @@ namespace AIUsageMeter
                     SwitchSeconds = seconds,
                     SessLevel1 = sl1,
                     SessLevel2 = sl2,
-                    Blink = blinkRow.IsChecked == true,
+                    Blink = blink.IsChecked == true,
                     NotifyCompaction = notifComp.IsChecked == true,
                     ColorOk = (string)c1.Tag,
                     ColorWarn = (string)c2.Tag,
