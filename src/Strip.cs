@@ -491,8 +491,7 @@ namespace AIUsageMeter
             if (settings.Layout != "square")
             {
                 border.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-                Size s = border.DesiredSize;
-                w = Math.Ceiling(s.Width);
+                w = Math.Ceiling(border.DesiredSize.Width);
                 // The desired size comes from measuring with infinite room, so it is the content's
                 // natural size, rounded up to whole pixels to avoid clipping the last column.
                 h = Math.Ceiling(border.DesiredSize.Height);      // border + content, so it follows the selected layout too
@@ -838,16 +837,16 @@ namespace AIUsageMeter
             if (o == null) return null;         // `null` as the whole file deserialises fine
             object v;
             // The file name is the fallback id, and the id is the fallback folder label.
-            var l = new SessionInfo { Id = fileId };
-            if (o.TryGetValue("sessionId", out v) && v != null) l.Id = Convert.ToString(v);
-            l.Folder = o.TryGetValue("folder", out v) && v != null ? Convert.ToString(v) : l.Id;
-            if (o.TryGetValue("toCompact", out v) && v != null) l.ToCompact = Convert.ToDouble(v);
-            l.Basis = o.TryGetValue("basis", out v) && v != null ? Convert.ToString(v) : "compaction";
-            if (o.TryGetValue("updatedAt", out v)) l.UpdatedAt = ParseTime(v);
-            if (o.TryGetValue("lastActiveAt", out v)) l.LastActiveAt = ParseTime(v);
-            if (o.TryGetValue("compactedAt", out v)) l.CompactedAt = ParseTime(v);
-            if (o.TryGetValue("ended", out v) && v != null) l.Ended = Convert.ToBoolean(v);
-            return l;
+            var s = new SessionInfo { Id = fileId };
+            if (o.TryGetValue("sessionId", out v) && v != null) s.Id = Convert.ToString(v);
+            s.Folder = o.TryGetValue("folder", out v) && v != null ? Convert.ToString(v) : s.Id;
+            if (o.TryGetValue("toCompact", out v) && v != null) s.ToCompact = Convert.ToDouble(v);
+            s.Basis = o.TryGetValue("basis", out v) && v != null ? Convert.ToString(v) : "compaction";
+            if (o.TryGetValue("updatedAt", out v)) s.UpdatedAt = ParseTime(v);
+            if (o.TryGetValue("lastActiveAt", out v)) s.LastActiveAt = ParseTime(v);
+            if (o.TryGetValue("compactedAt", out v)) s.CompactedAt = ParseTime(v);
+            if (o.TryGetValue("ended", out v) && v != null) s.Ended = Convert.ToBoolean(v);
+            return s;
         }
 
         // The v1.4 session notification spec, per sessionId:
