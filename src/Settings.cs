@@ -15,7 +15,7 @@ namespace AIUsageMeter {
         public bool AlwaysOnTop { get; set; }
         public bool CheckUpdates { get; set; }
         public bool SessionView { get; set; }       // second columns/bars for latest Claude Code session
-        public string SessionMode { get; set; }    // "latest" or a session id prefix
+        public string SessionMode { get; set; }    // "latest" or "fullest"
         public int SwitchSeconds { get; set; }   // alternate between quota and session view, 0 = off
         /// <summary>
         /// Percent thresholds for session context, applied separately from Warn1/Warn2 which apply
@@ -65,7 +65,7 @@ namespace AIUsageMeter {
     class SessionInfo {
         public string Id;
         public string Folder;         // cwd from most recent event
-        public string Basis;          // "auto" or "manual"
+        public string Basis;          // "compaction" or "window"
         public double? ToCompact;     // null = not computable yet
         public DateTimeOffset? UpdatedAt;      // last file modification (API calls, token count)
         public DateTimeOffset? LastActiveAt;   // last conversation activity (user + assistant messages)
